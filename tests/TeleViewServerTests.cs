@@ -90,14 +90,14 @@ namespace Chat2Tests
                 Assert.True(user.Success, args);
 
                 // the window shows only once the client has joined
-                Assert.True(Pump(() => XWindowNames().Contains("\"Chat (SERVER)\"")));
+                Assert.True(Pump(() => XWinInfo("-root -tree").Contains("\"Chat (SERVER)\"")));
                 Assert.False(server.Chat.ChatJoin(user.Groups[1].Value));
             }
         }
 
-        private static string XWindowNames()
+        private static string XWinInfo(string args)
         {
-            ProcessStartInfo info = new ProcessStartInfo("xwininfo", "-root -tree");
+            ProcessStartInfo info = new ProcessStartInfo("xwininfo", args);
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
             using (Process p = Process.Start(info))
@@ -115,11 +115,11 @@ namespace Chat2Tests
             try
             {
                 Click(form, "optionsToolStripMenuItem");
-                Assert.True(Pump(() => form.Visible));
+                Assert.True(Pump(() => XWinInfo("-id " + form.Handle).Contains("IsViewable")));
                 Assert.Equal(chat_port.ToString(), Field<Label>(form, "chat_port_label").Text);
                 Assert.Equal(control_port.ToString(), Field<Label>(form, "control_port_label").Text);
                 Field<Button>(form, "ok_button").PerformClick();
-                Assert.True(Pump(() => !form.Visible));
+                Assert.True(Pump(() => XWinInfo("-id " + form.Handle).Contains("IsUnMapped")));
             }
             finally
             {

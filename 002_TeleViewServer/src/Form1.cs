@@ -494,8 +494,8 @@ namespace TeleViewServer
         {
             try
             {
-                this.Hide();
                 ShowInTaskbar = false;
+                this.Hide();
             }
             catch (Exception)
             {
