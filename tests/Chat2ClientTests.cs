@@ -12,6 +12,7 @@ namespace Chat2Tests
     /// Chat2Client's connect dialog and chat window in the test process, against TeleViewServer.exe
     /// in a child process.
     /// </summary>
+    [Collection("settings")]
     public class Chat2ClientTests
     {
         private static ChatWnd ConnectedChat(ConnectWnd wnd)

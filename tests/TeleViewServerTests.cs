@@ -11,6 +11,7 @@ namespace Chat2Tests
     using TeleViewServer;
     using static TestHelpers;
 
+    [Collection("settings")]
     public class TeleViewServerTests
     {
         private static void Click(Form1 form, string item)

@@ -182,6 +182,46 @@ namespace Chat2Tests
     }
 
     /// <summary>
+    /// The tests change the programs' settings, which are the machine's: this puts them back as
+    /// they stood before, once the tests of the collection "settings" have run.
+    /// </summary>
+    public sealed class SavedSettings : IDisposable
+    {
+        private readonly Dictionary<string, object> values = new Dictionary<string, object>();
+
+        public SavedSettings()
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\GARVIZA\TeleView2"))
+            {
+                foreach (string name in key.GetValueNames())
+                {
+                    values[name] = key.GetValue(name);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\GARVIZA\TeleView2"))
+            {
+                foreach (string name in key.GetValueNames())
+                {
+                    key.DeleteValue(name);
+                }
+                foreach (KeyValuePair<string, object> value in values)
+                {
+                    key.SetValue(value.Key, value.Value);
+                }
+            }
+        }
+    }
+
+    [Xunit.CollectionDefinition("settings")]
+    public class SettingsCollection : Xunit.ICollectionFixture<SavedSettings>
+    {
+    }
+
+    /// <summary>
     /// TeleViewServer.exe in a child process at a free chat port, with a client channel of the
     /// test's own that reaches its chat object. Dispose ends the server and the chat client that
     /// it started.
