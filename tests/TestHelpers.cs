@@ -25,9 +25,11 @@ namespace Chat2Tests
     {
         public static readonly string OutDir = AppDomain.CurrentDomain.BaseDirectory;
 
+        public const string SettingsKey = @"SOFTWARE\GARVIZA\TeleView2";
+
         public static void SetSetting(string name, object value)
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\GARVIZA\TeleView2"))
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SettingsKey))
             {
                 if (value == null)
                 {
@@ -42,7 +44,7 @@ namespace Chat2Tests
 
         public static object GetSetting(string name, out RegistryValueKind kind)
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\GARVIZA\TeleView2"))
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(SettingsKey))
             {
                 kind = key.GetValueKind(name);
                 return key.GetValue(name);
@@ -191,7 +193,7 @@ namespace Chat2Tests
 
         public SavedSettings()
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\GARVIZA\TeleView2"))
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(TestHelpers.SettingsKey))
             {
                 foreach (string name in key.GetValueNames())
                 {
@@ -202,7 +204,7 @@ namespace Chat2Tests
 
         public void Dispose()
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\GARVIZA\TeleView2"))
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(TestHelpers.SettingsKey))
             {
                 foreach (string name in key.GetValueNames())
                 {
