@@ -221,7 +221,7 @@ namespace Chat2Client
                 try
                 {
                     object o;
-                    Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\GARVIZA\TeleView2", true);
+                    Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\GARVIZA\TeleView2");
                     if (rk != null)
                     {
                         o = rk.GetValue("chat_port");
@@ -253,9 +253,17 @@ namespace Chat2Client
                         }
 
                         // The port is always written back so that the value exists as a DWord on
-                        // later runs. All registry access needs write rights under LocalMachine;
-                        // if that fails, the defaults are shown and nothing is stored.
-                        rk.SetValue("chat_port", port, Microsoft.Win32.RegistryValueKind.DWord);
+                        // later runs. That needs write rights under LocalMachine; without them the
+                        // saved values are still shown, and the port is not written.
+                        try
+                        {
+                            Microsoft.Win32.RegistryKey write_rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\GARVIZA\TeleView2", true);
+                            write_rk.SetValue("chat_port", port, Microsoft.Win32.RegistryValueKind.DWord);
+                            write_rk.Close();
+                        }
+                        catch (Exception)
+                        {
+                        }
 
                         rk.Close();
                     }

@@ -79,7 +79,7 @@ namespace TeleViewServer
             try
             {
                 Microsoft.Win32.RegistryKey key;
-                key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\GARVIZA\\TeleView2", true);
+                key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\GARVIZA\\TeleView2");
 
                 if (key != null)
                 {
@@ -97,7 +97,16 @@ namespace TeleViewServer
                         {
                         }
                     }
-                    key.SetValue("chat_server_port", chat_port, RegistryValueKind.DWord);
+                    // written back where the user may write; the values are read either way
+                    try
+                    {
+                        Microsoft.Win32.RegistryKey write_key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\GARVIZA\\TeleView2", true);
+                        write_key.SetValue("chat_server_port", chat_port, RegistryValueKind.DWord);
+                        write_key.Close();
+                    }
+                    catch (Exception)
+                    {
+                    }
                     //********************************************************
                     key.Close();
                 }
@@ -128,7 +137,7 @@ namespace TeleViewServer
             try
             {
                 Microsoft.Win32.RegistryKey key;
-                key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\GARVIZA\\TeleView2", true);
+                key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\GARVIZA\\TeleView2");
 
                 if (key != null)
                 {
@@ -146,7 +155,15 @@ namespace TeleViewServer
                         {
                         }
                     }
-                    key.SetValue("control_server_port", control_port, RegistryValueKind.DWord);
+                    try
+                    {
+                        Microsoft.Win32.RegistryKey write_key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\GARVIZA\\TeleView2", true);
+                        write_key.SetValue("control_server_port", control_port, RegistryValueKind.DWord);
+                        write_key.Close();
+                    }
+                    catch (Exception)
+                    {
+                    }
                     //***********************
                     o = key.GetValue("AppPath");
                     if (o != null)
@@ -204,7 +221,7 @@ namespace TeleViewServer
             try
             {
                 Microsoft.Win32.RegistryKey key;
-                key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\GARVIZA\\TeleView2", true);
+                key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\GARVIZA\\TeleView2");
 
                 if (key != null)
                 {
@@ -222,7 +239,15 @@ namespace TeleViewServer
                         {
                         }
                     }
-                    key.SetValue("chat_server_port", chat_port, RegistryValueKind.DWord);
+                    try
+                    {
+                        Microsoft.Win32.RegistryKey write_key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\GARVIZA\\TeleView2", true);
+                        write_key.SetValue("chat_server_port", chat_port, RegistryValueKind.DWord);
+                        write_key.Close();
+                    }
+                    catch (Exception)
+                    {
+                    }
                     //***********************
                     o = key.GetValue("AppPath");
                     if (o != null)
@@ -377,7 +402,7 @@ namespace TeleViewServer
             try
             {
                 Microsoft.Win32.RegistryKey key;
-                key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\GARVIZA\\TeleView2", true);
+                key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\GARVIZA\\TeleView2");
 
                 if (key != null)
                 {
