@@ -474,6 +474,7 @@ namespace Chat2Client
                         ChannelServices.UnregisterChannel(channel);
                         channel = null;
                         chat_wnd.Dispose();
+                        chat_wnd = null;
                         return false;
                     }
 
