@@ -377,6 +377,7 @@ namespace TeleViewServer
                 Process runme = Process.Start(info);
                 if (wait_for_input_idle)
                     if (runme != null) runme.WaitForInputIdle(7000);
+                if (runme != null) runme.Dispose();
             }
             catch (Exception)
             {
