@@ -97,16 +97,7 @@ namespace TeleViewServer
                         {
                         }
                     }
-                    // written back where the user may write; the values are read either way
-                    try
-                    {
-                        Microsoft.Win32.RegistryKey write_key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\GARVIZA\\TeleView2", true);
-                        write_key.SetValue("chat_server_port", chat_port, RegistryValueKind.DWord);
-                        write_key.Close();
-                    }
-                    catch (Exception)
-                    {
-                    }
+                    WritePort("chat_server_port", chat_port);
                     //********************************************************
                     key.Close();
                 }
@@ -155,15 +146,7 @@ namespace TeleViewServer
                         {
                         }
                     }
-                    try
-                    {
-                        Microsoft.Win32.RegistryKey write_key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\GARVIZA\\TeleView2", true);
-                        write_key.SetValue("control_server_port", control_port, RegistryValueKind.DWord);
-                        write_key.Close();
-                    }
-                    catch (Exception)
-                    {
-                    }
+                    WritePort("control_server_port", control_port);
                     //***********************
                     o = key.GetValue("AppPath");
                     if (o != null)
@@ -239,15 +222,7 @@ namespace TeleViewServer
                         {
                         }
                     }
-                    try
-                    {
-                        Microsoft.Win32.RegistryKey write_key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\GARVIZA\\TeleView2", true);
-                        write_key.SetValue("chat_server_port", chat_port, RegistryValueKind.DWord);
-                        write_key.Close();
-                    }
-                    catch (Exception)
-                    {
-                    }
+                    WritePort("chat_server_port", chat_port);
                     //***********************
                     o = key.GetValue("AppPath");
                     if (o != null)
@@ -306,6 +281,21 @@ namespace TeleViewServer
                     }
                     StartProcess(app_path_full, app_path, app_args, false, false, false);
                 }
+            }
+            catch (Exception)
+            {
+            }
+        }
+        //********************************************************
+        // writes a port back where the user may write; the settings are read through a read-only key
+        private void WritePort(string name, int port)
+        {
+            try
+            {
+                Microsoft.Win32.RegistryKey key;
+                key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\GARVIZA\\TeleView2", true);
+                key.SetValue(name, port, RegistryValueKind.DWord);
+                key.Close();
             }
             catch (Exception)
             {
