@@ -152,10 +152,10 @@ namespace Chat2Tests
                 Assert.False(server.Chat.ChatJoin(name));
 
                 chat.WindowState = FormWindowState.Minimized;
-                wnd.ProcessExternalCommand(1, CommandLine("-activate"));
+                wnd.ProcessExternalCommand((int)MSG_Const.CopyDataMsg_cmdlineStr, CommandLine("-activate"));
                 Assert.Equal(FormWindowState.Normal, chat.WindowState);
 
-                wnd.ProcessExternalCommand(1, CommandLine("-exit"));
+                wnd.ProcessExternalCommand((int)MSG_Const.CopyDataMsg_cmdlineStr, CommandLine("-exit"));
                 Assert.True(Pump(() => wnd.IsDisposed && chat.IsDisposed));
                 UnregisterTcpChannel();
             }

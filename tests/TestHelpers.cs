@@ -15,6 +15,7 @@ namespace Chat2Tests
     using System.Threading;
     using System.Windows.Forms;
     using Microsoft.Win32;
+    using Chat2Client;
     using Chat2CommonObj;
 
     /// <summary>
@@ -103,17 +104,17 @@ namespace Chat2Tests
             return "Chat2Client.exe^#^" + string.Join("^#^", args);
         }
 
-        /// <summary>Hands str to the form's WndProc as WM_COPYDATA (74) does on Windows.</summary>
+        /// <summary>Hands str to the form's WndProc as WM_COPYDATA does on Windows.</summary>
         public static void SendCopyData(Form form, string str)
         {
             IntPtr data = Marshal.StringToHGlobalUni(str);
             IntPtr cds = Marshal.AllocHGlobal(IntPtr.Size * 3);
             try
             {
-                Marshal.WriteIntPtr(cds, 0, (IntPtr)1);
+                Marshal.WriteIntPtr(cds, 0, (IntPtr)MSG_Const.CopyDataMsg_cmdlineStr);
                 Marshal.WriteInt32(cds, IntPtr.Size, str.Length * 2);
                 Marshal.WriteIntPtr(cds, IntPtr.Size * 2, data);
-                Message m = Message.Create(form.Handle, 74, IntPtr.Zero, cds);
+                Message m = Message.Create(form.Handle, CopyDataCls.WM_COPYDATA, IntPtr.Zero, cds);
                 form.GetType().GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { m });
             }
             finally

@@ -165,7 +165,7 @@ namespace Chat2Client
             base.OnCreateControl();
             // The command line is handled only once the form's control exists, so -activate and
             // -connect act on a created window.
-            ProcessExternalCommand(1, command_line);
+            ProcessExternalCommand((int)MSG_Const.CopyDataMsg_cmdlineStr, command_line);
         }
 
         private void InitializeControls()
@@ -766,11 +766,10 @@ namespace Chat2Client
         {
             try
             {
-                int n = m.Msg;
-                // For message number 74, CopyDataCls extracts an id and a string, which are run as
+                // For WM_COPYDATA, CopyDataCls extracts an id and a string, which are run as
                 // commands. Setting Result to 1 reports the message as handled, and base
                 // processing still follows.
-                if (n == 74)
+                if (m.Msg == CopyDataCls.WM_COPYDATA)
                 {
                     int id = -1;
                     string s = "";
@@ -1115,8 +1114,7 @@ namespace Chat2Client
         {
             try
             {
-                int n = m.Msg;
-                if (n == 74)
+                if (m.Msg == CopyDataCls.WM_COPYDATA)
                 {
                     int id = -1;
                     string s = "";

@@ -18,7 +18,7 @@ namespace Chat2Client
     /// </summary>
     public class CopyDataCls
     {
-        private const int WM_COPYDATA = 74;
+        public const int WM_COPYDATA = 74;
 
         [StructLayout(LayoutKind.Sequential)]
         private struct COPYDATASTRUCT
