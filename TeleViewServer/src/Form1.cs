@@ -90,8 +90,7 @@ namespace TeleViewServer
                     {
                         try
                         {
-                            int newValue=(int) o;
-                            chat_port = newValue;
+                            chat_port = (int)o;
                         }
                         catch (Exception)
                         {
@@ -139,8 +138,7 @@ namespace TeleViewServer
                     {
                         try
                         {
-                            int newValue = (int)o;
-                            control_port = newValue;
+                            control_port = (int)o;
                         }
                         catch (Exception)
                         {
@@ -153,8 +151,7 @@ namespace TeleViewServer
                     {
                         try
                         {
-                            string s = (string)o;
-                            AppPath = s;
+                            AppPath = (string)o;
                         }
                         catch (Exception)
                         {
@@ -215,8 +212,7 @@ namespace TeleViewServer
                     {
                         try
                         {
-                            int newValue = (int)o;
-                            chat_port = newValue;
+                            chat_port = (int)o;
                         }
                         catch (Exception)
                         {
@@ -229,8 +225,7 @@ namespace TeleViewServer
                     {
                         try
                         {
-                            string s = (string)o;
-                            AppPath = s;
+                            AppPath = (string)o;
                         }
                         catch (Exception)
                         {
@@ -314,8 +309,7 @@ namespace TeleViewServer
             {
                 foreach (Process p in proc_array)
                 {
-                    Process p2 = p;
-                    return p2;
+                    return p;
                 }
             }
             return null;
@@ -347,8 +341,7 @@ namespace TeleViewServer
                         foreach (Process p in app_array)
                         {
                             app_started = true;
-                            Process p2 = p;
-                            IntPtr handle = p2.MainWindowHandle;
+                            IntPtr handle = p.MainWindowHandle;
 
                             if (bring_to_front && handle != IntPtr.Zero)
                             {
@@ -404,8 +397,7 @@ namespace TeleViewServer
                     {
                         try
                         {
-                            string s = (string)o;
-                            AppPath = s;
+                            AppPath = (string)o;
                         }
                         catch (Exception)
                         {
