@@ -231,8 +231,7 @@ namespace Chat2Client
                             {
                                 // A value that is not a DWord fails this cast and is ignored, and
                                 // the default of 5200 stays.
-                                int val = (int)o;
-                                port = val;
+                                port = (int)o;
                             }
                             catch (Exception)
                             {
@@ -244,8 +243,7 @@ namespace Chat2Client
                         {
                             try
                             {
-                                string val = (string)o;
-                                ip_addr = val;
+                                ip_addr = (string)o;
                             }
                             catch (Exception)
                             {

@@ -36,7 +36,6 @@ namespace Chat2Client {
 							if (ptr != IntPtr.Zero) {
 								// send
 								try {
-									string command_line = Environment.CommandLine;
 									string[] args = Environment.GetCommandLineArgs();
 									string args_str = String.Join("^#^", args);
 									CopyDataCls cc = new CopyDataCls();
@@ -66,7 +65,6 @@ namespace Chat2Client {
 			Application.SetCompatibleTextRenderingDefault(false);
 			ConnectWnd connectWnd = new ConnectWnd();
 			try {
-				string command_line = Environment.CommandLine;
 				string[] args = Environment.GetCommandLineArgs();
 				// Arguments are joined with "^#^", the same separator used when forwarding them to
 				// a running copy.
