@@ -942,7 +942,7 @@ namespace Chat2Client
             this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             this.Text = "Chat";
             this.TopMost = true;
-            this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.Form1_FormClosed);
+            this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.ChatWnd_FormClosed);
             this.tableLayoutPanel1.ResumeLayout(false);
             this.tableLayoutPanel1.PerformLayout();
             this.ResumeLayout(false);
@@ -1082,7 +1082,7 @@ namespace Chat2Client
             }
         }
 
-        private void Form1_FormClosed(object sender, FormClosedEventArgs e)
+        private void ChatWnd_FormClosed(object sender, FormClosedEventArgs e)
         {
             try
             {
