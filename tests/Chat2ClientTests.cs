@@ -30,7 +30,6 @@ namespace Chat2Tests
             return wnd;
         }
 
-        // C1
         [Fact]
         public void ConnectByDialogOpensTheChatWindowAtTheBottomRight()
         {
@@ -50,7 +49,6 @@ namespace Chat2Tests
             }
         }
 
-        // C1: the warnings
         [Fact]
         public void TakenNameIsWarnedAndNoServerEndsTheDialog()
         {
@@ -74,7 +72,6 @@ namespace Chat2Tests
             }
         }
 
-        // C2, and the empty name warning
         [Fact]
         public void SettingsAreShownAndAPortThatDoesNotParseIsSavedAsZero()
         {
@@ -97,7 +94,6 @@ namespace Chat2Tests
             Assert.Equal("0", new ConnectWnd().Controls["port_textbox"].Text);
         }
 
-        // C3
         [Fact]
         public void ChatRoomShowsEveryLineAndSendsTypedOnes()
         {
@@ -123,7 +119,6 @@ namespace Chat2Tests
             }
         }
 
-        // C4
         [Fact]
         public void ClosingTheChatWindowLeavesTheRoomAndEndsTheProgram()
         {
@@ -137,7 +132,6 @@ namespace Chat2Tests
             }
         }
 
-        // C5
         [Fact]
         public void CommandLineConnectsSilentlyUnderAGeneratedNameWhenTaken()
         {
@@ -161,7 +155,6 @@ namespace Chat2Tests
             }
         }
 
-        // C6: the receiving half
         [Fact]
         public void CopyDataToEitherWindowRunsItsCommandsInTheConnectWindow()
         {

@@ -31,7 +31,6 @@ namespace Chat2Tests
             return form;
         }
 
-        // T1
         [Fact]
         public void StartHostsTheChatObjectAndWritesThePortsBack()
         {
@@ -47,7 +46,6 @@ namespace Chat2Tests
             }
         }
 
-        // T2 and T5
         [Fact]
         public void ViewerListensOnTheControlPortAndExitEndsItAndWinvnc()
         {
@@ -79,7 +77,6 @@ namespace Chat2Tests
             }
         }
 
-        // T3
         [Fact]
         public void ServerStartsItsOwnChatClientConnectedAsSrv()
         {
@@ -107,7 +104,6 @@ namespace Chat2Tests
             }
         }
 
-        // T4
         [Fact]
         public void SettingsShowsBothPortsAndOkHidesIt()
         {
